@@ -38,7 +38,7 @@ namespace bom_manager.Octopart
                 };
                 var client = new RestClient("http://octopart.com/api/v3");
 
-                RestRequest request = new RestRequest("parts/match", Method.GET)
+                IRestRequest request = new RestRequest("parts/match", Method.GET)
                 .AddParameter("apikey", APIKEY)
                 .AddParameter("queries", new JavaScriptSerializer().Serialize(Queries))
                 .AddParameter("start", 0)
