@@ -451,18 +451,21 @@ namespace bom_manager
                         string q = "SELECT path FROM tbl_docs where md5='" + md5 + "'";
                         DataSet ds = __utills.da.GetDS(q);
 
+                        // Paths go back relative to DocDir: a file already stored keeps its stored
+                        // path, and the copy just downloaded goes unless it is that stored file.
+                        string stored = folder.Substring(__utills.DocDir.Length + 1) + file_name;
                         if (ds.Tables[0].Rows.Count > 0)
                         {
                             string path = ds.Tables[0].Rows[0][0].ToString();
                             try
                             {
-                                File.Delete(folder + file_name);
+                                if (path != stored) File.Delete(folder + file_name);
                             }
                             catch { }
-                            file_name = path;
+                            stored = path;
                         }
                         item.val = 100;
-                        downloaded_docs.Add(file_name);
+                        downloaded_docs.Add(stored);
                         this.Dispatcher.Invoke(new Action(() =>
                         {
                             dt_progress.Items.Refresh();
@@ -564,10 +567,9 @@ namespace bom_manager
                 __utills.Insert_tbl_part_bodies(body_id, component_id);
             }
 
-            foreach (string file_name in file_list)
+            foreach (string path in file_list)
             {
-                string path = dt + "\\" + file_name;
-                __utills.Insert_tbl_docs(component_id, 0, path, file_name);
+                __utills.Insert_tbl_docs(component_id, 0, path, Path.GetFileName(path));
             }
             foreach (DocRow x in selected_docs.Values)
             {
