@@ -16,7 +16,8 @@ namespace bom_manager.Octopart
 
         /// <summary>
         /// Returns null on any failure, whether network, HTTP or JSON, so callers must check for
-        /// null. The utills argument is not used here.
+        /// null. With a utills, the base address comes from its "octopart_url" setting, which
+        /// defaults to the catalogue's own address.
         /// </summary>
         public static RootObject ExecuteSearch(string part, utills __utills = null, int limit = 10)
         {
@@ -36,7 +37,9 @@ namespace bom_manager.Octopart
                         {"limit", limit.ToString()},
                     }
                 };
-                var client = new RestClient("http://octopart.com/api/v3");
+                string url = "http://octopart.com/api/v3";
+                if (__utills != null) { url = __utills.ReadSettings("octopart_url", url); }
+                var client = new RestClient(url);
 
                 IRestRequest request = new RestRequest("parts/match", Method.GET)
                 .AddParameter("apikey", APIKEY)
