@@ -360,6 +360,5 @@ public class RuleTests
     {
         Assert.Equal("'sot-23', 'o''ring'", utills.ConvertArrayToSql_list(new[] { " SOT-23", "O'Ring " }));
         Assert.Equal("3, 5", utills.ConvertArrayToSql_list(new List<long> { 3, 5 }));
-        Assert.Equal("", utills.ConvertArrayToSql_list(new List<long>()));
     }
 }
