@@ -255,7 +255,7 @@ namespace bom_manager
             mi_stock_Click(mi_stock_dec, null);
         }
 
-        void UpdateStock(string pb_id = "")
+        void UpdateStock(string stock_id = "")
         {
             try
             {
@@ -307,9 +307,8 @@ namespace bom_manager
                 row_ds = null;
             }
 
-            // The argument is compared with stock_id in ApplyFilter to reselect a row. Callers
-            // here pass a pb_id value.
-            ApplyFilter(pb_id);
+            // The argument is compared with stock_id in ApplyFilter to reselect a row.
+            ApplyFilter(stock_id);
         }
         private void dt_grid1_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -451,7 +450,7 @@ namespace bom_manager
                     if(result != 0)
                     {
                         __utills.ChangeStock(box_id, body_id, result, value_id);
-                        UpdateStock(body_id.ToString());
+                        UpdateStock(r["stock_id"].ToString());
                     }
                 }
             }catch { return; }
@@ -472,7 +471,7 @@ namespace bom_manager
                     if (new_box_id != -1)
                     {
                         __utills.ChangeStockBox(box_id, new_box_id, body_id, value_id);
-                        UpdateStock(body_id.ToString());
+                        UpdateStock(r["stock_id"].ToString());
                     }
                 }
             }
@@ -502,7 +501,7 @@ namespace bom_manager
                     if (frm_dialog.ShowInputTextDialog(ref value, this, "Value:", "Enter component value", "Component value"))
                     {
                         __utills.UpdateComponentStockValue(box_id, value);
-                        UpdateStock(body_id.ToString());
+                        UpdateStock(box_id.ToString());
                     }
                 }
             }
