@@ -228,8 +228,8 @@ namespace bom_manager
         } 
 
         /// <summary>
-        /// A failed rollback, including one with no transaction begun (null field), is silently
-        /// ignored, and the field then keeps its old value.
+        /// A failed rollback, including one with no transaction begun (null field), is rethrown,
+        /// and the field then keeps its old value.
         /// </summary>
         public void RollBack()
         {
@@ -238,14 +238,15 @@ namespace bom_manager
                 __transaction.Rollback();
                 __transaction = null;
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception("Error: in " + class_name + ".RollBack()\r\n" + ex.Message);
             }
         }
 
         /// <summary>
-        /// As with RollBack, a missing or failed transaction is swallowed; callers cannot tell from
-        /// here whether the commit happened.
+        /// As with RollBack, a missing or failed transaction is rethrown, so callers can tell that
+        /// the commit did not happen.
         /// </summary>
         public void Commit()
         {
@@ -254,14 +255,15 @@ namespace bom_manager
                 __transaction.Commit();
                 __transaction = null;
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception("Error: in " + class_name + ".Commit()\r\n" + ex.Message);
             }
         }
 
         /// <summary>
         /// Only one transaction is held; calling Begin twice overwrites the field, and if
-        /// BeginTransaction throws the failure is hidden.
+        /// BeginTransaction throws the failure is rethrown.
         /// </summary>
         public void Begin()
         {
@@ -269,8 +271,9 @@ namespace bom_manager
             {
                 __transaction = __conn.BeginTransaction();
             }
-            catch
+            catch (Exception ex)
             {
+                throw new Exception("Error: in " + class_name + ".Begin()\r\n" + ex.Message);
             }
         }
 
@@ -280,15 +283,16 @@ namespace bom_manager
             {
                 // Commands are not tied to __transaction explicitly; they run on the shared
                 // connection that the transaction was begun on.
-                SQLiteCommand cmd = new SQLiteCommand();
+                using (SQLiteCommand cmd = new SQLiteCommand())
+                {
+                    cmd.Connection = this.__conn;
+                    cmd.CommandType = System.Data.CommandType.Text;
+                    cmd.CommandTimeout = Timeout;
+                    cmd.CommandText = query;
 
-                cmd.Connection = this.__conn;
-                cmd.CommandType = System.Data.CommandType.Text;
-                cmd.CommandTimeout = Timeout;
-                cmd.CommandText = query;
-
-                int rez = cmd.ExecuteNonQuery();
-                return rez;
+                    int rez = cmd.ExecuteNonQuery();
+                    return rez;
+                }
 
             }
             catch (Exception ex)
@@ -316,17 +320,18 @@ namespace bom_manager
         {   
             try
             {
-                SQLiteCommand cmd = new SQLiteCommand();
+                using (SQLiteCommand cmd = new SQLiteCommand())
+                {
+                    cmd.Connection = this.__conn;
+                    cmd.CommandType = System.Data.CommandType.Text;
+                    cmd.CommandTimeout = Timeout;
+                    cmd.CommandText = query;
 
-                cmd.Connection = this.__conn;
-                cmd.CommandType = System.Data.CommandType.Text;
-                cmd.CommandTimeout = Timeout;
-                cmd.CommandText = query;
-                
-                // ExecuteScalar returns the first column of the first row, or null when the query
-                // yields no rows.
-                object rez = cmd.ExecuteScalar();
-                return rez;
+                    // ExecuteScalar returns the first column of the first row, or null when the
+                    // query yields no rows.
+                    object rez = cmd.ExecuteScalar();
+                    return rez;
+                }
 
             }
             catch (Exception ex)

@@ -315,6 +315,9 @@ public class ImportTests : DbTest
         Assert.Equal(0L, r["box_id"]);
         Assert.Equal(0L, r["value_id"]);
         Assert.Equal("ICs", r["category_name"]);
+
+        // The import's transaction is closed, so a commit with none begun is reported, not lost.
+        Assert.Throws<Exception>(() => u.da.Commit());
     }
 
     [Fact]
