@@ -256,7 +256,7 @@ namespace bom_manager
         {
             try
             {
-                string[] PARTIONS = txt_body.Text.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                string[] PARTIONS = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
 
 
                 string q = "select body_id, description from tbl_bodies where lower(description) in ";
@@ -397,10 +397,12 @@ namespace bom_manager
                         dt_progress.SelectedIndex = dt_progress.Items.Count - 1;
                         dt_progress.ScrollIntoView(item);
                     }));
+                    System.Net.WebResponse resp = null;
+                    FileStream fs = null;
                     try
                     {
                         System.Net.WebRequest req = System.Net.WebRequest.Create(file_uri);
-                        System.Net.WebResponse resp = req.GetResponse();
+                        resp = req.GetResponse();
                         System.IO.Stream stream = resp.GetResponseStream();
                         string file_name = file_uri;
 
@@ -421,7 +423,7 @@ namespace bom_manager
                             file_name = DateTime.Now.ToString("yyyy-MM-dd") + ".pdf";
                         }
 
-                        FileStream fs = new FileStream(folder + file_name, FileMode.Create);
+                        fs = new FileStream(folder + file_name, FileMode.Create);
                         long total_length = resp.ContentLength;
                         byte[] bytes = new byte[0x10000];
                         int readCount = stream.Read(bytes, 0, bytes.Length);
@@ -472,9 +474,14 @@ namespace bom_manager
                             pb_total.Value += 1;
                         }));
                     }
-                    catch
+                    catch (Exception ex)
                     {
-
+                        if (fs != null) fs.Close();
+                        if (resp != null) resp.Close();
+                        if (!(ex is ThreadAbortException)) this.Dispatcher.Invoke(new Action(() =>
+                        {
+                            MessageBox.Show("Download failed: " + file_uri + "\n" + ex.Message, "BOM Manager");
+                        }));
                     }
                 }
             }
@@ -560,7 +567,16 @@ namespace bom_manager
                 body_ids = InsertBodies();
                 component_id = __utills.Insert_tbl_parts(txt_name.Text, txt_description.Text, ((TreeViewItem)TreeView1.SelectedItem).Tag);
             }));
-            if (component_id == 0) return;
+            if (component_id == 0)
+            {
+                this.Dispatcher.Invoke(new Action(() =>
+                {
+                    MessageBox.Show("Component was not added!", "BOM Manager");
+                    progress.Visibility = Visibility.Hidden;
+                    main_frm.Visibility = Visibility.Visible;
+                }));
+                return;
+            }
 
             foreach (string body_id in body_ids)
             {
