@@ -702,10 +702,10 @@ namespace bom_manager
                         {
                             DataRow r = __ds.Tables[0].Rows[i];
                             // Only the last backslash-separated part of the box path is exported,
-                            // e.g. "Shelf\\Box 3" gives "Box 3". An empty name makes p empty, so
-                            // that row is skipped by the catch.
+                            // e.g. "Shelf\\Box 3" gives "Box 3". An empty name, as on a part body
+                            // with no stock, gives an empty box.
                             string[] p = r["box_name"].ToString().Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries);
-                            string box = p[p.Length - 1].Trim();
+                            string box = p.Length > 0 ? p[p.Length - 1].Trim() : "";
                             // ';' is the field separator, so it is replaced by ',' in every field,
                             // and multi-line body codes are joined with commas. Each line also
                             // ends with a trailing ';'.

@@ -89,8 +89,9 @@ namespace bom_manager
                 txt_description.Text = "";
                 txt_name.Text = "";
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, utills.AppName);
             }
            
             
@@ -239,8 +240,9 @@ namespace bom_manager
                     MessageBox.Show("\"" + txt_name.Text + "\" already exists in database!", "BOM-Manager");
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, utills.AppName);
             }
         }
 
@@ -302,7 +304,9 @@ namespace bom_manager
         private void Window_Closed(object sender, EventArgs e)
         {
             List<long> l = new List<long>();
-            foreach (DataRow r in ((DataView)dt_grid2.Items.SourceCollection).Table.Rows)
+            DataView dv = dt_grid2.ItemsSource as DataView;
+            if (dv != null)
+            foreach (DataRow r in dv.Table.Rows)
             {
                 if (r["chk"].ToString() != "0")
                 {

@@ -181,8 +181,9 @@ namespace bom_manager
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, utills.AppName);
             }
         }
 
@@ -446,8 +447,9 @@ namespace bom_manager
                 }
             }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, utills.AppName);
             }
         }
 
@@ -505,6 +507,7 @@ namespace bom_manager
             }
             catch
             {
+                _IsDragging = false;
             }
         }
     }

@@ -134,8 +134,8 @@ namespace bom_manager {
 			System.Drawing.Rectangle bounds = screen.WorkingArea;
 			int width = (int)Math.Floor(bounds.Width * transformToDevice);
 			int height = (int)Math.Floor(bounds.Height * transformToDevice);
-			this.Left = ((width - (e.NewSize.Width * transformToDevice)) / 2) + (bounds.Left*transformToDevice);
-			this.Top = ((height - (e.NewSize.Height * transformToDevice)) / 2) + (bounds.Top * transformToDevice);
+			this.Left = ((width - e.NewSize.Width) / 2) + (bounds.Left*transformToDevice);
+			this.Top = ((height - e.NewSize.Height) / 2) + (bounds.Top * transformToDevice);
 			// Disabling and re-enabling restarts the interval, so the 500 ms counts from the most
 			// recent size change.
 			resize_timer.IsEnabled = false;

@@ -90,7 +90,7 @@ namespace bom_manager
             frm_dialog.ShowLocationEditor(wnd, __utills);
             // The locations may have changed in the editor, so both lists are rebuilt from the
             // last saved box.
-            FillForm(0);
+            FillForm(__utills.ReadSettings("last_box", 0));
         }
 
         private void Button_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -201,7 +201,7 @@ namespace bom_manager {
           }
         }
       }
-      catch { }
+      catch (System.Exception ex) { MessageBox.Show(ex.Message, utills.AppName); }
     }
 
     /// <summary>
@@ -274,8 +274,8 @@ namespace bom_manager {
 
     /// <summary>
     /// Rebuilt on every opening from the table, listing every warehouse except the selected one.
-    /// The XAML placeholder item keeps this a submenu header so the event can fire. With no
-    /// warehouse selected, the submenu stays empty.
+    /// The XAML placeholder item keeps this a submenu header so the event can fire; it is put back
+    /// whenever no other warehouse is listed.
     /// </summary>
     private void mi_move_SubmenuOpened(object sender, RoutedEventArgs e) {
       mi_move.Items.Clear();
@@ -295,6 +295,7 @@ namespace bom_manager {
           }
         } catch { }
       }
+      if (mi_move.Items.Count == 0) mi_move.Items.Add(new MenuItem() { Header = "..." });
     }
   }
 }
