@@ -38,7 +38,7 @@ namespace bom_manager {
       wnd.Owner = owner;
       pg_location_editor pg = new pg_location_editor(utills, wnd);
       wnd.Title = "Location editor";
-      wnd.xx.Content = pg;
+      wnd.frame.Content = pg;
       wnd.ShowDialog();
     }
 
@@ -50,7 +50,7 @@ namespace bom_manager {
       wnd.Owner = owner;
       pg_box_selector pg = new pg_box_selector(utills, wnd, box_id);
       wnd.Title = "Location selector";
-      wnd.xx.Content = pg;
+      wnd.frame.Content = pg;
       wnd.ShowDialog();
       return pg.Value;
     }
@@ -60,7 +60,7 @@ namespace bom_manager {
 		wnd.Owner = owner;
 		pg_doc_add pg = new pg_doc_add(wnd, utills, part_id);
 		wnd.Title = "Add document";
-		wnd.xx.Content = pg;
+		wnd.frame.Content = pg;
 		wnd.ShowDialog();
     }
 
@@ -75,7 +75,7 @@ namespace bom_manager {
       pg.txt_value.Watermark = watermark;
       pg.lbl_text.Content = label_txt;
       wnd.Title = caption;
-      wnd.xx.Content = pg;
+      wnd.frame.Content = pg;
       pg.txt_value.Focus();
       pg.txt_value.SelectAll();
       if (wnd.ShowDialog() == true) {
@@ -111,7 +111,7 @@ namespace bom_manager {
 		if(!isIncomeOnly) {
 			pg.chk.IsChecked = income;
 		}
-		wnd.xx.Content = pg;
+		wnd.frame.Content = pg;
 		if(wnd.ShowDialog() == true) {
 			if(pg.txt_value.Text.Trim() != "") {
 				value_id = __utills.GetValueId(pg.txt_value.Text.Trim(), true);
@@ -130,12 +130,12 @@ namespace bom_manager {
 		try {
 			var screen = System.Windows.Forms.Screen.FromHandle(new System.Windows.Interop.WindowInteropHelper(Owner).Handle);
 			var source = PresentationSource.FromVisual(Owner);
-			var transformToDevice = (source != null && source.CompositionTarget != null) ? source.CompositionTarget.TransformFromDevice.M11 : 1.0;
+			var fromDevice = (source != null && source.CompositionTarget != null) ? source.CompositionTarget.TransformFromDevice.M11 : 1.0;
 			System.Drawing.Rectangle bounds = screen.WorkingArea;
-			int width = (int)Math.Floor(bounds.Width * transformToDevice);
-			int height = (int)Math.Floor(bounds.Height * transformToDevice);
-			this.Left = ((width - e.NewSize.Width) / 2) + (bounds.Left*transformToDevice);
-			this.Top = ((height - e.NewSize.Height) / 2) + (bounds.Top * transformToDevice);
+			int width = (int)Math.Floor(bounds.Width * fromDevice);
+			int height = (int)Math.Floor(bounds.Height * fromDevice);
+			this.Left = ((width - e.NewSize.Width) / 2) + (bounds.Left*fromDevice);
+			this.Top = ((height - e.NewSize.Height) / 2) + (bounds.Top * fromDevice);
 			// Disabling and re-enabling restarts the interval, so the 500 ms counts from the most
 			// recent size change.
 			resize_timer.IsEnabled = false;
