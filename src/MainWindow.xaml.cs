@@ -35,7 +35,6 @@ namespace bom_manager
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            CheckBox s = new CheckBox();
             __utills = new utills();
             __utills.Init();
             LoadGUI();
@@ -163,13 +162,13 @@ namespace bom_manager
                         // Each side filter is a case-insensitive substring match on one column; an
                         // empty or blank filter text matches every row, because IndexOf of an
                         // empty string returns 0.
-                        if (!ChechField(s_row, "category_name", flt_category.Text))
+                        if (!CheckField(s_row, "category_name", flt_category.Text))
                             b = false;
-                        if (!ChechField(s_row, "box_name", flt_location.Text))
+                        if (!CheckField(s_row, "box_name", flt_location.Text))
                             b = false;
-                        if (!ChechField(s_row, "value", flt_value.Text))
+                        if (!CheckField(s_row, "value", flt_value.Text))
                             b = false;
-                        if (!ChechField(s_row, "body", flt_pkg.Text))
+                        if (!CheckField(s_row, "body", flt_pkg.Text))
                             b = false;
 
                         // The free-text filter passes a row if any column in check_rows contains
@@ -216,7 +215,7 @@ namespace bom_manager
             dt_grid1.SelectedIndex = index;
         }
 
-        private bool ChechField(DataRow s_row, string col, string text)
+        private bool CheckField(DataRow s_row, string col, string text)
         {
             // Both the cell and the filter text are trimmed and lower-cased, so "SOT23" matches "
             // sot23-5".
@@ -331,9 +330,9 @@ namespace bom_manager
             
         }
 
-        void FillDocs(string doc_id)
+        void FillDocs(string part_id)
         {
-            string sql = "select * from v_docs where part_id=" + doc_id;
+            string sql = "select * from v_docs where part_id=" + part_id;
             DataSet ds = __utills.da.GetDS(sql);
             // path_short is an extra display column. Type-0 documents keep their raw path, and the
             // others get a shortened form.
@@ -364,7 +363,7 @@ namespace bom_manager
 
                 if ((Int64)r["doc_type"] != 0)
                 {
-                    r["path_short"] = bom_manager.utills.short_url(r["path"].ToString());
+                    r["path_short"] = utills.short_url(r["path"].ToString());
                 }
                 else
                     r["path_short"] = r["path"].ToString();
@@ -446,7 +445,7 @@ namespace bom_manager
                     // The dialog's result is passed to ChangeStock as the amount. A result of 0
                     // means no change. Which menu item was the sender picks the increment or
                     // decrement mode.
-                    Int64 result = frm_dialog.ShowStockDialog(false, this, __utills, value, 1, ((sender == mi_stock_inc) ? true : false));
+                    Int64 result = frm_dialog.ShowStockDialog(false, this, __utills, value, 1, sender == mi_stock_inc);
                     if(result != 0)
                     {
                         __utills.ChangeStock(box_id, body_id, result, value_id);
@@ -492,16 +491,14 @@ namespace bom_manager
                 {
                     DataRow r = ((System.Data.DataRowView)(dt_grid1.SelectedCells[0].Item)).Row;
 
-                    // Despite the variable's name, this holds the stock_id, which is the key
-                    // UpdateStock's value change uses.
-                    Int64 box_id = (Int64)r["stock_id"];
+                    Int64 stock_id = (Int64)r["stock_id"];
                     Int64 value_id = (Int64)r["value_id"];
                     Int64 body_id = (Int64)r["pb_id"];
                     string value = __utills.GetValueString(value_id);
                     if (frm_dialog.ShowInputTextDialog(ref value, this, "Value:", "Enter component value", "Component value"))
                     {
-                        __utills.UpdateComponentStockValue(box_id, value);
-                        UpdateStock(box_id.ToString());
+                        __utills.UpdateComponentStockValue(stock_id, value);
+                        UpdateStock(stock_id.ToString());
                     }
                 }
             }
@@ -569,12 +566,12 @@ namespace bom_manager
                 {
                     DataRow r = ((System.Data.DataRowView)(dt_grid1.SelectedCells[0].Item)).Row;
 
-                    Int64 box_id = (Int64)r["stock_id"];
-                    if (box_id != 0)
+                    Int64 stock_id = (Int64)r["stock_id"];
+                    if (stock_id != 0)
                     {
                         if (WinForms.MessageBox.Show("Are you sure to delete?", utills.AppName, WinForms.MessageBoxButtons.YesNo) == System.Windows.Forms.DialogResult.Yes)
                         {
-                            __utills.DeleteFromStock(box_id);
+                            __utills.DeleteFromStock(stock_id);
                             UpdateStock();
                         }
                     }
