@@ -333,18 +333,17 @@ namespace bom_manager
                         string[] names = { "description", "description_long" };
                         for (int i = 0; i < ((DataRowView)e.Row.DataContext).Row.ItemArray.Length; i++)
                         {
-                            bool ok = true;
+                            bool skip = true;
                             for (int j = 0; j < names.Length; j++)
                             {
-                                // Despite its name, ok becomes false when the column is one of the
-                                // searched ones, and the test below runs only then.
+                                // Only the columns in names are searched.
                                 if (((DataRowView)e.Row.DataContext).Row.Table.Columns[i].Caption == names[j])
                                 {
-                                    ok = false;
+                                    skip = false;
                                     break;
                                 }
                             }
-                            if (!ok)
+                            if (!skip)
                             {
                                 string s = ((DataRowView)e.Row.DataContext).Row[i].ToString();
                                 if (s.ToLower().IndexOf(txt_filter.Text.Trim().ToLower()) != -1)
