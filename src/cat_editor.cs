@@ -102,7 +102,7 @@ namespace bom_manager
         /// parent picker is emptied as well, since its nodes are now out of date. selected_id says
         /// which node to select after the rebuild. The default -1 matches no category.
         /// </summary>
-        private void FillCategories(TreeView component, TreeViewItem root, int category_id,long selected_id=(long)-1,string new_name="" )
+        private void FillCategories(TreeView component, TreeViewItem root, int category_id,long selected_id=-1,string new_name="" )
         {
             if (root == null)
             {
@@ -175,7 +175,7 @@ namespace bom_manager
                         string name = ((TreeViewItem)TreeView1.SelectedItem).Header.ToString();
                         if (frm_dialog.ShowInputTextDialog(ref name, this,"Category name:", "Category name","Edit category"))
                         {
-                            __utills.Update_tbl_category(name, null, (long)id);
+                            __utills.Update_tbl_category(name, null, id);
                             FillCategories(TreeView1, null, 0,id);
                         }
                     }
@@ -232,7 +232,7 @@ namespace bom_manager
                 // Throws if nothing is picked in the popup. The catch swallows it and the popup
                 // still closes.
                 long parent = (long)((TreeViewItem)TreeView1_Copy.SelectedItem).Tag;
-                __utills.Update_tbl_category(null, parent, (long)id);
+                __utills.Update_tbl_category(null, parent, id);
                 FillCategories(TreeView1, null, 0, id);
 
             }
@@ -488,10 +488,8 @@ namespace bom_manager
                 // DoDragDrop blocks until the drop ends, so the flag covers the whole operation.
                 _IsDragging = true;
                 object item = TreeView1.SelectedItem;
-                TreeViewItem treeviewitem = (TreeViewItem)TreeView1.SelectedItem;
-                DataObject dataobject = null;
                 // Drags the selected item, which is not necessarily the node under the cursor.
-                dataobject = new DataObject("inadt", item);
+                DataObject dataobject = new DataObject("inadt", item);
                 if (dataobject != null)
                 {
                     DragDropEffects dde = DragDropEffects.Move;
