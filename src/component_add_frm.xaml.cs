@@ -36,7 +36,7 @@ namespace bom_manager
             cancellationToken = cancellationTokenSource.Token;
 
             search_timer = new System.Windows.Threading.DispatcherTimer();
-            search_timer.Tick += new EventHandler(filter_timer_Tick);
+            search_timer.Tick += new EventHandler(search_timer_Tick);
             search_timer.Interval = new TimeSpan(0, 0, 0, 0, 500);
 
             main_frm.Visibility = Visibility.Visible;
@@ -44,7 +44,7 @@ namespace bom_manager
 
             __utills.FillCategories(TreeView1, null, 0, category_id, "", true);
         }
-        void filter_timer_Tick(object sender, EventArgs e)
+        void search_timer_Tick(object sender, EventArgs e)
         {
             search_timer.Stop();
 
@@ -174,18 +174,18 @@ namespace bom_manager
                             name = "N/A";
                         }
 
-                        DocRow roww = new DocRow(selected_docs);
-                        roww.uid = uid;
-                        roww.doc_type = ds_type;
-                        roww.size = size;
-                        roww.mime_type = ds.mimetype;
-                        roww.uri = ds.url;
-                        roww.source = name;
-                        roww.TypeInt = type;
-                        roww.title = "";
-                        if (!selected_docs.ContainsKey(roww.uri))
+                        DocRow doc_row = new DocRow(selected_docs);
+                        doc_row.uid = uid;
+                        doc_row.doc_type = ds_type;
+                        doc_row.size = size;
+                        doc_row.mime_type = ds.mimetype;
+                        doc_row.uri = ds.url;
+                        doc_row.source = name;
+                        doc_row.TypeInt = type;
+                        doc_row.title = "";
+                        if (!selected_docs.ContainsKey(doc_row.uri))
                         {
-                            list.Add(roww);
+                            list.Add(doc_row);
                         }
                     }
                 if (item.reference_designs != null && item.reference_designs.Count > 0)
@@ -201,20 +201,20 @@ namespace bom_manager
                             name = rd.attribution.sources[0].name;
                             uid = rd.attribution.sources[0].uid;
                         }
-                        DocRow roww = new DocRow(selected_docs);
-                        roww.uid = uid;
-                        roww.doc_type = rd_type;
-                        roww.size = size;
-                        roww.mime_type = rd.mimetype;
-                        roww.title = rd.title;
-                        roww.uri = rd.url;
-                        roww.source = name;
-                        roww.TypeInt = type;
+                        DocRow doc_row = new DocRow(selected_docs);
+                        doc_row.uid = uid;
+                        doc_row.doc_type = rd_type;
+                        doc_row.size = size;
+                        doc_row.mime_type = rd.mimetype;
+                        doc_row.title = rd.title;
+                        doc_row.uri = rd.url;
+                        doc_row.source = name;
+                        doc_row.TypeInt = type;
 
 
-                        if (!selected_docs.ContainsKey(roww.uri))
+                        if (!selected_docs.ContainsKey(doc_row.uri))
                         {
-                            list.Add(roww);
+                            list.Add(doc_row);
                         }
                     }
             }
@@ -223,16 +223,16 @@ namespace bom_manager
 
         private void txt_body_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string[] PARTIONS = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
+            string[] body_names = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
 
             string q = "select count(*) from tbl_bodies where description in ";
 
-            if (PARTIONS.Length > 0)
+            if (body_names.Length > 0)
             {
-                q += "(" + utills.ConvertArrayToSql_list(PARTIONS) + ")";
+                q += "(" + utills.ConvertArrayToSql_list(body_names) + ")";
                 try
                 {
-                    if ((long)__utills.da.GetDS(q).Tables[0].Rows[0][0] != PARTIONS.Length)
+                    if ((long)__utills.da.GetDS(q).Tables[0].Rows[0][0] != body_names.Length)
                     {
                         lbl_body_new.Visibility = Visibility.Visible;
                     }
@@ -256,16 +256,16 @@ namespace bom_manager
         {
             try
             {
-                string[] PARTIONS = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
+                string[] body_names = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
 
 
                 string q = "select body_id, description from tbl_bodies where lower(description) in ";
 
                 List<string> new_items = new List<string>();
                 List<long> rem_items = new List<long>();
-                if (PARTIONS.Length > 0)
+                if (body_names.Length > 0)
                 {
-                    q += "(" + utills.ConvertArrayToSql_list(PARTIONS) + ")";
+                    q += "(" + utills.ConvertArrayToSql_list(body_names) + ")";
 
                     try
                     {
@@ -289,7 +289,7 @@ namespace bom_manager
                     try
                     {
                         var res_bodies = __utills.da.GetDS(q).Tables[0];
-                        foreach (string pn in PARTIONS)
+                        foreach (string pn in body_names)
                         {
                             bool is_ok = false;
                             foreach (DataRow dr in res_bodies.Rows)
@@ -490,17 +490,17 @@ namespace bom_manager
 
         List<string> InsertBodies()
         {
-            string[] PARTIONS = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
+            string[] body_names = txt_body.Text.Split(new string[] { ";", "," }, StringSplitOptions.RemoveEmptyEntries);
 
             string q = "select body_id, description from tbl_bodies where lower(description) in ";
             string qq = "";
             List<string> body_ids = new List<string>();
-            if (PARTIONS.Length > 0)
+            if (body_names.Length > 0)
             {
-                for (int i = 0; i < PARTIONS.Length; i++)
+                for (int i = 0; i < body_names.Length; i++)
                 {
-                    PARTIONS[i] = PARTIONS[i].Trim();
-                    string val = "'" + PARTIONS[i].Trim().ToLower().Replace("'", "''") + "'";
+                    body_names[i] = body_names[i].Trim();
+                    string val = "'" + body_names[i].Trim().ToLower().Replace("'", "''") + "'";
                     if (qq.Length > 0)
                     {
                         qq += ", " + val;
@@ -516,7 +516,7 @@ namespace bom_manager
                     {
                         body_ids.Add(r["body_id"].ToString());
                     }
-                    foreach (string pn in PARTIONS)
+                    foreach (string pn in body_names)
                     {
                         bool is_ok = false;
                         foreach (DataRow dr in old_bodies.Rows)
@@ -555,10 +555,10 @@ namespace bom_manager
                 pb_total.Value = 0;
             }));
 
-            var dt = "datasheets\\__auto\\" + DateTime.Now.ToString("yyyy-MM-dd");
+            var day_folder = "datasheets\\__auto\\" + DateTime.Now.ToString("yyyy-MM-dd");
 
 
-            List<string> file_list = DownloadDocs(__utills.DocDir + "\\" + dt);
+            List<string> file_list = DownloadDocs(__utills.DocDir + "\\" + day_folder);
             //insert values from organized layout to database
             List<string> body_ids = null;
             long component_id = 0;
@@ -682,7 +682,6 @@ namespace bom_manager
 
         private void dt_doc_grid_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
-            var selectedCell = e.Row;
         }
 
         private void dt_doc_grid_AutoGeneratedColumns(object sender, EventArgs e)
