@@ -117,8 +117,7 @@ namespace bom_manager {
     private void mi_box_delete_Click(object sender, RoutedEventArgs e) {
       try {
         if (dt_grid2.SelectedCells != null && dt_grid2.SelectedCells.Count > 0) {
-          DataRowView drv = (dt_grid2.SelectedCells[0].Item as DataRowView);
-          DataRow dr = drv.Row;
+          DataRow dr = (dt_grid2.SelectedCells[0].Item as DataRowView).Row;
           long box_id = (long)dr["box_id"];
           if (MessageBox.Show("Are you sure to delete?", utills.AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
             __utills.DeleteBox(box_id);
@@ -241,7 +240,7 @@ namespace bom_manager {
     /// raises SelectionChanged, which reloads dt_grid2 with the target's boxes before the second
     /// loop searches for the moved box.
     /// </summary>
-    private void mi_Click(object sender, RoutedEventArgs e) {
+    private void mi_move_to_Click(object sender, RoutedEventArgs e) {
       try {
         if (dt_grid2.SelectedCells != null && dt_grid2.SelectedCells.Count > 0) {
           DataRow dr = (dt_grid2.SelectedCells[0].Item as DataRowView).Row;
@@ -290,7 +289,7 @@ namespace bom_manager {
             MenuItem mi = new MenuItem();
             mi.Header = ds_tmp.Tables[0].Rows[i]["warehouse_name"].ToString();
             mi.Tag = (long)ds_tmp.Tables[0].Rows[i]["warehouse_id"];
-            mi.Click += mi_Click;
+            mi.Click += mi_move_to_Click;
             mi_move.Items.Add(mi);
           }
         } catch { }
