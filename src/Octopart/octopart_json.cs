@@ -106,11 +106,10 @@ namespace bom_manager.Octopart
 
 		public override object ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, object existingValue, Newtonsoft.Json.JsonSerializer serializer) {
 			SortedDictionary<string, Spec> list = new SortedDictionary<string, Spec>();
-			var jobject = serializer.Deserialize(reader);
-			var jArray = (Newtonsoft.Json.Linq.JObject)jobject;
+			var jObject = (Newtonsoft.Json.Linq.JObject)serializer.Deserialize(reader);
 
-			Newtonsoft.Json.Linq.JToken c = jArray.First;
-			if (jArray.Count > 0) {
+			Newtonsoft.Json.Linq.JToken c = jObject.First;
+			if (jObject.Count > 0) {
 				// Each child is a property whose text reads like "capacitance": { ... }. Cutting
 				// from the first brace leaves just the spec object for deserializing.
 				string str = c.ToString();
