@@ -43,9 +43,9 @@ namespace bom_manager
             ctor("default.db");
         }
 
-        public sqlite_da(string XMLPath)
+        public sqlite_da(string path)
         {                        
-            ctor(XMLPath);
+            ctor(path);
         }     
 
         public string Version 
@@ -290,8 +290,7 @@ namespace bom_manager
                     cmd.CommandTimeout = Timeout;
                     cmd.CommandText = query;
 
-                    int rez = cmd.ExecuteNonQuery();
-                    return rez;
+                    return cmd.ExecuteNonQuery();
                 }
 
             }
@@ -329,8 +328,7 @@ namespace bom_manager
 
                     // ExecuteScalar returns the first column of the first row, or null when the
                     // query yields no rows.
-                    object rez = cmd.ExecuteScalar();
-                    return rez;
+                    return cmd.ExecuteScalar();
                 }
 
             }
